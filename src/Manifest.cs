@@ -42,6 +42,38 @@ namespace EvdeRio {
     internal sealed class ClientVersionDocument { public string version { get; set; } }
 
     /// <summary>
+    /// Signed server-lock.json: the project and the address the launcher may connect to.
+    /// </summary>
+    internal sealed class ServerLockDocument {
+        public string project { get; set; }
+        public string ip { get; set; }
+        public int port { get; set; }
+        public bool monitor { get; set; }
+        public int max { get; set; }
+    }
+
+    /// <summary>
+    /// One entry of the server list as the player selects it.
+    /// </summary>
+    internal sealed class ServerItem {
+        public string name { get; set; }
+        public string ip { get; set; }
+        public int port { get; set; }
+        public int max { get; set; }
+        public override string ToString() { return name + " — " + ip + ":" + port; }
+    }
+
+    /// <summary>
+    /// Signed launcher.json: the newest launcher build, its download URL, size and SHA-256.
+    /// </summary>
+    internal sealed class LauncherUpdateDocument {
+        public string version { get; set; }
+        public string url { get; set; }
+        public long size { get; set; }
+        public string sha256 { get; set; }
+    }
+
+    /// <summary>
     /// Progress snapshot with separate values for the whole update and the current item, plus
     /// display text.
     /// </summary>

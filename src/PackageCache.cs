@@ -25,4 +25,11 @@ namespace EvdeRio {
             PackagePath = path; ExpectedHash = expected; ActualHash = actual;
         }
     }
+
+    /// <summary>
+    /// The game runs from the game folder, so its files must not be replaced now.
+    /// </summary>
+    internal sealed class ClientGameRunningException : IOException {
+        internal ClientGameRunningException(string message) : base(message) { }
+    }
 }
