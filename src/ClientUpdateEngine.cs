@@ -361,8 +361,8 @@ namespace EvdeRio
             HashSet<string> wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 "slivhost.exe", "samp.dll", "jaldaren.exe", "dinput8.dll", "nodisplayswitch.asi",
-                "cef_loader.asi", "cef/plugins/jaldaren_client.dll", "cef/plugins/cef_interface.dll",
-                "cef/amazing/auth-app.html", "cef/amazing/script/auth.js"
+                "cef_loader.asi", @"cef\plugins\jaldaren_client.dll", @"cef\plugins\cef_interface.dll",
+                @"cef\amazing\auth-app.html", @"cef\amazing\script\auth.js"
             };
             int matched = 0;
             foreach (ManifestPackage package in manifest.files)
@@ -1077,10 +1077,10 @@ namespace EvdeRio
                 case "jaldaren.exe":
                 case "dinput8.dll":
                 case "cef_loader.asi":
-                case "cef/plugins/jaldaren_client.dll":
-                case "cef/plugins/cef_interface.dll":
-                case "cef/amazing/auth-app.html":
-                case "cef/amazing/script/auth.js":
+                case @"cef\plugins\jaldaren_client.dll":
+                case @"cef\plugins\cef_interface.dll":
+                case @"cef\amazing\auth-app.html":
+                case @"cef\amazing\script\auth.js":
                     return true;
                 default:
                     return false;

@@ -113,6 +113,7 @@ namespace EvdeRio {
         }
 
         internal static bool CheckAndStart(string currentVersion, Action<int,string> progress) {
+            if (RecentlyChecked()) return false;
             try {
                 if (progress != null) progress(5, "Получаем подписанную версию...");
                 byte[] jsonBytes; string trusted; string body;
