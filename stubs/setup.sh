@@ -19,7 +19,8 @@ mkdir -p "$run"
 
 # The site's certificate for both names, from a CA that the system store (and so Mono) trusts.
 if [ ! -f "$run/site.pfx" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=BeldeDex stand-in CA" \
+    # A new name for each new CA: Mono's store files certificates by their subject.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=BeldeDex stand-in CA $(date +%s)" \
         -keyout "$run/ca.key" -out "$run/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=updates.example" -keyout "$run/site.key" -out "$run/site.csr" 2>/dev/null
     printf 'subjectAltName=DNS:updates.example,DNS:launcher-updates.example\nextendedKeyUsage=serverAuth\n' > "$run/site.ext"
