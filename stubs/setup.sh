@@ -11,7 +11,12 @@ root="$(dirname "$here")"
 run="$here/.run"
 
 if [ "${1:-start}" = stop ]; then
-    if [ -f "$run/site.pid" ]; then kill "$(cat "$run/site.pid")" 2>/dev/null || true; rm -f "$run/site.pid"; fi
+    if [ -f "$run/site.pid" ]; then
+        pid="$(cat "$run/site.pid")"
+        kill "$pid" 2>/dev/null || true
+        for attempt in $(seq 20); do kill -0 "$pid" 2>/dev/null || break; sleep 0.5; done
+        rm -f "$run/site.pid"
+    fi
     exit 0
 fi
 "$here/setup.sh" stop

@@ -7,6 +7,7 @@ using Microsoft.Extensions.FileProviders;
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
+builder.WebHost.UseShutdownTimeout(TimeSpan.FromSeconds(2));
 var certificate = X509CertificateLoader.LoadPkcs12FromFile(args[1], "");
 builder.WebHost.ConfigureKestrel(server => server.Listen(IPAddress.Loopback, 443, listen => listen.UseHttps(certificate)));
 var app = builder.Build();
