@@ -160,9 +160,10 @@ namespace EvdeRio {
         }
 
         private void SaveSettings() {
+            string folder = gamePath.Text.Trim();
             // The client check passed for the old folder only.
-            if (gamePath.Text.Trim() != gameFolder) clientReady = false;
-            gameFolder = gamePath.Text.Trim();
+            if (folder != gameFolder) clientReady = false;
+            gameFolder = folder;
             speedIndex = speed.SelectedIndex;
             try {
                 Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
