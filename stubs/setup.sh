@@ -2,7 +2,7 @@
 # Builds and starts the stand-ins for what the launcher reaches outside this machine (run as root):
 # the update site (site-server/) with its certificate, CA and /etc/hosts names; the publisher's
 # files (publish.sh); kernel32's MoveFileEx (kernel32.c, mapped by ~/.mono/config); 7-Zip (7za.exe)
-# and the game client (jaldaren.c). Everything it makes lies in stubs/.run.
+# and the game client (jaldaren.c); drive C:'s game folder, by links. What it builds lies in stubs/.run.
 #   setup.sh start    build, publish and start the site (its process id in .run/site.pid)
 #   setup.sh stop     stop the site
 set -euo pipefail
@@ -46,8 +46,18 @@ gcc -O2 -o "$run/jaldaren.exe" "$here/jaldaren.c"
 # The launcher beside its launcher-data, and a newer build of the same sources for the site.
 dotnet build "$root/src/BeldeDex.csproj" -nologo -v q
 dotnet build "$root/src/BeldeDex.csproj" -nologo -v q -c Next -p:Version=2.0.142 -o "$run/launcher-next"
-mkdir -p "$root/src/bin/Debug/net48/launcher-data/tools"
-cp "$here/7za.exe" "$root/src/bin/Debug/net48/launcher-data/tools/7za.exe"
+# 7-Zip into launcher-data/tools beside the build and beside the newer build that SelfUpdater saves.
+saved="${XDG_DATA_HOME:-$HOME/.local/share}/JaldarenStudio/Launcher/versions/2.0.142"
+for launcher in "$root/src/bin/Debug/net48" "$saved"; do
+    mkdir -p "$launcher/launcher-data/tools"
+    cp "$here/7za.exe" "$launcher/launcher-data/tools/7za.exe"
+done
+# Drive C: here. The default game folder C:\JaldarenStudio is one folder in the repo's root, which the
+# saved build's folder, its working directory, links to. Mono's Process.Start turns a working
+# directory's backslash into a slash, so C:/JaldarenStudio links to it too, for 7-Zip and the game.
+mkdir -p "$root/C:\JaldarenStudio" "$root/C:" "$saved/C:"
+ln -sfn "$root/C:\JaldarenStudio" "$saved/C:\JaldarenStudio"
+for folder in "$root" "$saved"; do ln -sfn "$root/C:\JaldarenStudio" "$folder/C:/JaldarenStudio"; done
 
 "$here/publish.sh" "$run/site" "$run"
 dotnet build "$here/site-server" -nologo -v q -o "$run/site-server"
