@@ -45,9 +45,10 @@ gcc -O2 -o "$run/jaldaren.exe" "$here/jaldaren.c"
 
 # The launcher beside its launcher-data, and a newer build of the same sources for the site.
 dotnet build "$root/src/BeldeDex.csproj" -nologo -v q
-dotnet build "$root/src/BeldeDex.csproj" -nologo -v q -c Next -p:Version=2.0.142 -o "$run/launcher-next"
+next=2.0.142
+dotnet build "$root/src/BeldeDex.csproj" -nologo -v q -c Next -p:Version=$next -o "$run/launcher-next"
 # 7-Zip into launcher-data/tools beside the build and beside the newer build that SelfUpdater saves.
-saved="${XDG_DATA_HOME:-$HOME/.local/share}/JaldarenStudio/Launcher/versions/2.0.142"
+saved="${XDG_DATA_HOME:-$HOME/.local/share}/JaldarenStudio/Launcher/versions/$next"
 for launcher in "$root/src/bin/Debug/net48" "$saved"; do
     mkdir -p "$launcher/launcher-data/tools"
     cp "$here/7za.exe" "$launcher/launcher-data/tools/7za.exe"
