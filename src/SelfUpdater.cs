@@ -137,7 +137,7 @@ namespace EvdeRio {
                 if (progress != null) progress(20, "Найдена версия лаунчера " + remote.version);
                 Version newVersion;
                 if (!Version.TryParse(remote.version, out newVersion)) throw new System.IO.InvalidDataException("Сервер вернул некорректную версию лаунчера.");
-                string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldarenStudio", "Launcher", "versions", newVersion.ToString(3));
+                string directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "JaldarenStudio", "Launcher", "versions", (newVersion.Build < 0 ? new Version(newVersion.Major, newVersion.Minor, 0) : newVersion).ToString(3));
                 Directory.CreateDirectory(directory);
                 string verified = Path.Combine(directory, "BeldeDex.exe");
                 var data = DownloadVerifiedExecutable(remote, progress);

@@ -37,6 +37,20 @@ namespace BeldeDex.Tests {
                 EndStarted(saved);
             }
 
+            // A version with only major and minor parts is saved under versions/x.y.0.
+            string notice = Path.Combine(StandIns.Site, "sliv", "launcher.json");
+            string published = File.ReadAllText(notice);
+            string twoParts = StandIns.AppData("Launcher", "versions", "2.1.0", "BeldeDex.exe");
+            try {
+                StandIns.WriteSigned(notice, published.Replace("\"2.0.142\"", "\"2.1\""));
+                File.Delete(Stamp());
+                Assert.True(SelfUpdater.CheckAndStart("2.0.141", null));
+                Assert.Equal(1, EndStarted(twoParts));
+            } finally {
+                EndStarted(twoParts);
+                StandIns.WriteSigned(notice, published);
+            }
+
             File.Delete(Stamp());
             string last = null;
             Assert.False(SelfUpdater.CheckAndStart("2.0.142", (percent, text) => last = text));
