@@ -287,12 +287,12 @@ exit 0
         {
             try
             {
-                // The subject check alone would accept any certificate naming Microsoft, so the
-                // Authenticode status must be Valid first.
+                // The Authenticode status must be Valid first, and the signer's common name must be
+                // Microsoft Corporation itself, not merely contain the word Microsoft.
                 if (!HasValidAuthenticodeSignature(path)) return false;
                 X509Certificate certificate = X509Certificate.CreateFromSignedFile(path);
                 using (X509Certificate2 certificate2 = new X509Certificate2(certificate))
-                    return certificate2.Subject.IndexOf("Microsoft", StringComparison.OrdinalIgnoreCase) >= 0;
+                    return string.Equals(certificate2.GetNameInfo(X509NameType.SimpleName, false), "Microsoft Corporation", StringComparison.Ordinal);
             }
             catch { return false; }
         }
