@@ -28,9 +28,10 @@ namespace BeldeDex.Tests {
         public void CheckAndStartSavesChecksAndStartsTheNewerBuild() {
             File.Delete(Stamp());
             string saved = StandIns.AppData("Launcher", "versions", "2.0.142", "BeldeDex.exe");
+            string notice = Path.Combine(StandIns.Site, "sliv", "launcher.json");
             try {
                 Assert.True(SelfUpdater.CheckAndStart("2.0.141", null));
-                LauncherUpdateDocument remote = LauncherSecurity.Serializer().Deserialize<LauncherUpdateDocument>(File.ReadAllText(Path.Combine(StandIns.Site, "sliv", "launcher.json")));
+                LauncherUpdateDocument remote = LauncherSecurity.Serializer().Deserialize<LauncherUpdateDocument>(File.ReadAllText(notice));
                 Assert.Equal(remote.sha256, StandIns.Sha256(saved));
                 Assert.Equal(1, EndStarted(saved));
             } finally {
@@ -38,7 +39,6 @@ namespace BeldeDex.Tests {
             }
 
             // A version with only major and minor parts is saved under versions/x.y.0.
-            string notice = Path.Combine(StandIns.Site, "sliv", "launcher.json");
             string published = File.ReadAllText(notice);
             string twoParts = StandIns.AppData("Launcher", "versions", "2.1.0", "BeldeDex.exe");
             try {
