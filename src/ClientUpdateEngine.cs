@@ -502,11 +502,11 @@ namespace EvdeRio
             // receipt is already at that version.
             byte[] fast;
             string fastSignature;
-            string fastUrl;
-            string fastFinal = "https://updates.example/sliv/client-version-chunks.json?launcher=2.0.141&check=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
+            string fastError;
+            string fastUrl = "https://updates.example/sliv/client-version-chunks.json?launcher=2.0.141&check=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
             // The fast version check runs only when a valid completed receipt exists. A signed
             // version no newer than the receipt means nothing has been published since.
-            if (completed != null && LauncherSecurity.TryDownloadSigned(fastFinal, out fast, out fastSignature, out fastUrl, 10000))
+            if (completed != null && LauncherSecurity.TryDownloadSigned(fastUrl, out fast, out fastSignature, out fastError, 10000))
             {
                 ClientVersionDocument document = LauncherSecurity.Serializer().Deserialize<ClientVersionDocument>(Encoding.UTF8.GetString(fast));
                 Version fastVersion;
@@ -522,9 +522,9 @@ namespace EvdeRio
             }
             byte[] inventory;
             string inventorySignature;
-            string inventoryUrl;
-            string inventoryFinal = "https://updates.example/sliv/obnova.ini?check=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
-            if (LauncherSecurity.TryDownloadSigned(inventoryFinal, out inventory, out inventorySignature, out inventoryUrl, 15000))
+            string inventoryError;
+            string inventoryUrl = "https://updates.example/sliv/obnova.ini?check=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
+            if (LauncherSecurity.TryDownloadSigned(inventoryUrl, out inventory, out inventorySignature, out inventoryError, 15000))
             {
                 ClientManifest manifest = DeserializeManifest(inventory);
                 ValidateManifest(manifest);
@@ -540,7 +540,7 @@ namespace EvdeRio
                 SaveSignedManifestCache(inventory, inventorySignature);
                 return manifest;
             }
-            LauncherDiagnostics.Write("obnova", "Signed inventory unavailable; using signed legacy manifest: " + inventoryUrl);
+            LauncherDiagnostics.Write("obnova", "Signed inventory unavailable; using signed legacy manifest: " + inventoryError);
             return LoadLegacyManifest();
         }
 
