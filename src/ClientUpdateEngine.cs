@@ -715,7 +715,7 @@ namespace EvdeRio
 
         private ClientManifest LoadLegacyManifest()
         {
-            ClientManifest manifest = null;
+            ClientManifest previousUnverified = null;
             ClientManifest networkUnverified = null;
             ClientManifest cachedUnverified = null;
             ClientManifest bundledUnverified = null;
@@ -745,17 +745,17 @@ namespace EvdeRio
                     // Fallback to the previously accepted signed manifest so the launcher
                     // can survive a half-published release where manifest.json points to
                     // a package that the web host has not received yet.
-                    manifest = DeserializeManifest(data);
-                    ValidateManifest(manifest);
+                    previousUnverified = DeserializeManifest(data);
+                    ValidateManifest(previousUnverified);
                 }
                 catch
                 {
-                    manifest = null;
+                    previousUnverified = null;
                 }
             }
             string bundledPath = Path.Combine(dataRoot, "fallback-manifest.json");
-            string bundledSignature;
-            if (LauncherSecurity.TryReadSigned(bundledPath, out data, out bundledSignature))
+            string bundledError;
+            if (LauncherSecurity.TryReadSigned(bundledPath, out data, out bundledError))
             {
                 try
                 {
@@ -765,18 +765,18 @@ namespace EvdeRio
                 catch (Exception ex)
                 {
                     bundledUnverified = null;
-                    bundledSignature = ex.Message;
+                    bundledError = ex.Message;
                 }
             }
             // Order of preference: the current cache, then the previous cache, then the bundled
             // manifest. The loop below then moves to the highest version among them.
-            ClientManifest last = cachedUnverified ?? manifest ?? bundledUnverified;
+            ClientManifest last = cachedUnverified ?? previousUnverified ?? bundledUnverified;
             Version lastVersion;
             if (last == null || !Version.TryParse(last.version, out lastVersion))
             {
                 lastVersion = new Version(0, 0);
             }
-            foreach (ClientManifest candidate in new[] { manifest, bundledUnverified })
+            foreach (ClientManifest candidate in new[] { previousUnverified, bundledUnverified })
             {
                 Version candidateVersion;
                 if (candidate != null && Version.TryParse(candidate.version, out candidateVersion) && candidateVersion > lastVersion)
@@ -838,7 +838,7 @@ namespace EvdeRio
             }
             if (networkUnverified == null && last == null)
             {
-                throw new InvalidDataException("Не удалось получить подписанный manifest.json. Сеть: " + networkError + ". Резервная копия: " + bundledSignature);
+                throw new InvalidDataException("Не удалось получить подписанный manifest.json. Сеть: " + networkError + ". Резервная копия: " + bundledError);
             }
             if (networkUnverified == null)
             {
