@@ -91,9 +91,9 @@ namespace EvdeRio
                     // A hash mismatch means the site may have replaced the package after the
                     // manifest was signed. The fresh manifest is refused if it is older, so a
                     // stale mirror cannot roll the client back.
-                    Version currentManifest;
+                    Version currentManifestVersion;
                     Version freshManifestVersion;
-                    if (Version.TryParse(manifest.version, out currentManifest) && Version.TryParse(freshManifest.version, out freshManifestVersion) && freshManifestVersion < currentManifest)
+                    if (Version.TryParse(manifest.version, out currentManifestVersion) && Version.TryParse(freshManifest.version, out freshManifestVersion) && freshManifestVersion < currentManifestVersion)
                     {
                         throw new InvalidDataException("Сайт вернул старую версию списка файлов. Повторите проверку позже.");
                     }
@@ -1132,13 +1132,13 @@ namespace EvdeRio
             // The parts are joined in manifest order, and the combined file must match the package
             // size and SHA-256 before the parts folder is deleted. On a mismatch the parts stay,
             // so they are not downloaded again.
-            using (FileStream output_stream = new FileStream(output, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (FileStream outputStream = new FileStream(output, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 foreach (DownloadChunk chunk in package.chunks)
                 {
-                    using (FileStream part_stream = File.OpenRead(Path.Combine(partsDir, chunk.sha256 + ".part")))
+                    using (FileStream partStream = File.OpenRead(Path.Combine(partsDir, chunk.sha256 + ".part")))
                     {
-                        part_stream.CopyTo(output_stream);
+                        partStream.CopyTo(outputStream);
                     }
                 }
             }
