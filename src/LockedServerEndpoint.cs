@@ -44,12 +44,12 @@ namespace EvdeRio {
 
         internal static LockedServerEndpoint Load(string dataRoot) {
             var path = Path.Combine(dataRoot, "server-lock.json");
-            byte[] data; string error, source;
+            byte[] data; string error, signature;
             // The local signed file wins. The download, with a 15000 ms timeout, is tried only
             // when the local read fails, and the error thrown is the download's.
             if (!LauncherSecurity.TryReadSigned(path, out data, out error)
                 && !LauncherSecurity.TryDownloadSigned("https://launcher-updates.example/files/server-lock.json",
-                    out data, out source, out error, 15000))
+                    out data, out signature, out error, 15000))
                 throw new InvalidDataException("Нет подписанной конфигурации сервера: " + error);
             return FromSignedData(data);
         }

@@ -116,16 +116,15 @@ namespace EvdeRio {
             if (RecentlyChecked()) return false;
             try {
                 if (progress != null) progress(5, "Получаем подписанную версию...");
-                byte[] jsonBytes; string trusted; string body;
+                byte[] jsonBytes; string signature; string error;
                 // The tick count makes every request URL unique, so cached copies of the update
                 // notice are bypassed.
                 string url = "https://launcher-updates.example/sliv/launcher.json?launcher=" + Uri.EscapeDataString(currentVersion) + "&check=" + DateTime.UtcNow.Ticks.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                if (!LauncherSecurity.TryDownloadSigned(url, out jsonBytes, out trusted, out body, 15000)) {
+                if (!LauncherSecurity.TryDownloadSigned(url, out jsonBytes, out signature, out error, 15000)) {
                     if (progress != null) progress(100, "Проверка недоступна — открываем лаунчер");
                     return false;
                 }
-                var serializer = LauncherSecurity.Serializer();
-                LauncherUpdateDocument remote = serializer.Deserialize<LauncherUpdateDocument>(System.Text.Encoding.UTF8.GetString(jsonBytes));
+                LauncherUpdateDocument remote = LauncherSecurity.Serializer().Deserialize<LauncherUpdateDocument>(System.Text.Encoding.UTF8.GetString(jsonBytes));
                 // A notice with an untrusted URL, a size under 256 KiB, or no higher version
                 // counts as "up to date". It is stamped so the check is not repeated for 15
                 // minutes.
