@@ -291,8 +291,8 @@ exit 0
                 // Microsoft Corporation itself, not merely contain the word Microsoft.
                 if (!HasValidAuthenticodeSignature(path)) return false;
                 X509Certificate certificate = X509Certificate.CreateFromSignedFile(path);
-                using (X509Certificate2 certificate2 = new X509Certificate2(certificate))
-                    return string.Equals(certificate2.GetNameInfo(X509NameType.SimpleName, false), "Microsoft Corporation", StringComparison.Ordinal);
+                using (X509Certificate2 signer = new X509Certificate2(certificate))
+                    return string.Equals(signer.GetNameInfo(X509NameType.SimpleName, false), "Microsoft Corporation", StringComparison.Ordinal);
             }
             catch { return false; }
         }
