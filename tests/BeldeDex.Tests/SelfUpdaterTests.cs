@@ -11,15 +11,19 @@ namespace BeldeDex.Tests {
             return StandIns.AppData("Launcher", "last-successful-launcher-check.txt");
         }
 
-        /// <summary>Ends the processes whose command line names path.</summary>
-        private static int EndStarted(string path) {
+        /// <summary>Ends the processes whose command line names path. A started process names it
+        /// only once it runs, so with wait this looks again for up to ten seconds.</summary>
+        private static int EndStarted(string path, bool wait = false) {
             int ended = 0;
-            foreach (string folder in Directory.GetDirectories("/proc").Where(f => Path.GetFileName(f).All(char.IsDigit))) {
-                try {
-                    if (!File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(path)) continue;
-                    using (Process process = Process.GetProcessById(int.Parse(Path.GetFileName(folder)))) process.Kill();
-                    ended++;
-                } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { }
+            for (int look = 0; ended == 0 && look < (wait ? 100 : 1); look++) {
+                if (look > 0) System.Threading.Thread.Sleep(100);
+                foreach (string folder in Directory.GetDirectories("/proc").Where(f => Path.GetFileName(f).All(char.IsDigit))) {
+                    try {
+                        if (!File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(path)) continue;
+                        using (Process process = Process.GetProcessById(int.Parse(Path.GetFileName(folder)))) process.Kill();
+                        ended++;
+                    } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { }
+                }
             }
             return ended;
         }
@@ -33,7 +37,7 @@ namespace BeldeDex.Tests {
                 Assert.True(SelfUpdater.CheckAndStart("2.0.141", null));
                 LauncherUpdateDocument remote = LauncherSecurity.Serializer().Deserialize<LauncherUpdateDocument>(File.ReadAllText(notice));
                 Assert.Equal(remote.sha256, StandIns.Sha256(saved));
-                Assert.Equal(1, EndStarted(saved));
+                Assert.Equal(1, EndStarted(saved, true));
             } finally {
                 EndStarted(saved);
             }
@@ -45,7 +49,7 @@ namespace BeldeDex.Tests {
                 StandIns.WriteSigned(notice, published.Replace("\"2.0.142\"", "\"2.1\""));
                 File.Delete(Stamp());
                 Assert.True(SelfUpdater.CheckAndStart("2.0.141", null));
-                Assert.Equal(1, EndStarted(twoParts));
+                Assert.Equal(1, EndStarted(twoParts, true));
             } finally {
                 EndStarted(twoParts);
                 StandIns.WriteSigned(notice, published);
